@@ -25,7 +25,7 @@ namespace PoisonMysteryPizza
             var sor = StartOfRound.Instance;
             if (sor == null) return;
 
-            PizzaManager.PlayAt(centre, sor.bloodGoreSFX);
+            PizzaManager.PlayAt(centre, sor.bloodGoreSFX, PizzaConfig.SoundVolume.Value);
 
             var count = PizzaConfig.BloodDecals.Value;
             var prefab = sor.playerBloodPrefab;
