@@ -129,8 +129,6 @@ public class PhysicsProp : GrabbableObject { }
 
 public class DeadBodyInfo : MonoBehaviour
 {
-    public PlayerControllerB playerScript;
-    public CauseOfDeath causeOfDeath;
     /// <summary>Stand-in record of MakeCorpseBloody.</summary>
     public bool bloodied;
 
@@ -339,7 +337,6 @@ public class RoundManager : NetworkBehaviour
     public GameObject[] outsideAINodes;
     public Transform spawnedScrapContainer;
     public bool GotNavMeshPositionResult;
-    public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     /// <summary>Stand-in for the level's scrap amount.</summary>
     public int scrapToSpawn = 10;
 
@@ -393,9 +390,7 @@ public class RoundManager : NetworkBehaviour
         go.SetActive(true);
         NetworkObject o = go.GetComponent<NetworkObject>();
         o.Spawn(true);
-        EnemyAI ai = go.GetComponent<EnemyAI>();
-        ai.enemyType = enemyType;
-        SpawnedEnemies.Add(ai);
+        go.GetComponent<EnemyAI>().enemyType = enemyType;
         return o;
     }
 }
@@ -560,8 +555,6 @@ namespace GameNetcodeStuff
             var body = new GameObject("Body of " + playerUsername);
             body.transform.position = transform.position;
             deadBody = body.AddComponent<DeadBodyInfo>();
-            deadBody.playerScript = this;
-            deadBody.causeOfDeath = cause;
         }
 
         public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)

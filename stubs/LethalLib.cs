@@ -54,8 +54,6 @@ namespace LethalLib.Modules
         {
             public Item item;
             public int price;
-            public TerminalNode buyNode1;
-            public TerminalNode buyNode2;
             public TerminalNode itemInfo;
         }
 
@@ -69,7 +67,7 @@ namespace LethalLib.Modules
 
         public static void RegisterShopItem(Item shopItem, TerminalNode buyNode1 = null, TerminalNode buyNode2 = null, TerminalNode itemInfo = null, int price = -1)
         {
-            shopItems.Add(new ShopItem { item = shopItem, price = price < 0 ? shopItem.creditsWorth : price, buyNode1 = buyNode1, buyNode2 = buyNode2, itemInfo = itemInfo });
+            shopItems.Add(new ShopItem { item = shopItem, price = price < 0 ? shopItem.creditsWorth : price, itemInfo = itemInfo });
         }
     }
 }

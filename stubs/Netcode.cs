@@ -33,8 +33,6 @@ namespace Unity.Netcode
             _stream = new MemoryStream(Math.Max(size, 0));
         }
 
-        public int Length => (int)_stream.Length;
-
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             T copy = value;
@@ -149,7 +147,6 @@ namespace Unity.Netcode
 
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public ulong LocalClientId { get; private set; }
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
         public CustomMessagingManager CustomMessagingManager { get; private set; }
@@ -471,8 +468,6 @@ namespace Unity.Netcode
 
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
     }
 
     public struct NetworkObjectReference

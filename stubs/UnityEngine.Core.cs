@@ -57,8 +57,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
-        public override string ToString() => name;
-
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 
         public static void Destroy(Object obj, float t)
@@ -163,7 +161,6 @@ namespace UnityEngine
             }
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -288,7 +285,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
 
         internal virtual Component CloneFor(GameObject owner)
@@ -423,7 +419,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal List<Transform> children = new List<Transform>();
         private Transform _parent;
@@ -440,8 +436,6 @@ namespace UnityEngine
 
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
@@ -524,9 +518,7 @@ namespace UnityEngine
     public static class Time
     {
         public static float realtimeSinceStartup { get; internal set; }
-        public static float time => realtimeSinceStartup;
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>
@@ -548,7 +540,6 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.realtimeSinceStartup += deltaTime;
-            Time.frameCount++;
             FrameStarting?.Invoke();
 
             foreach (var d in Doomed.Where(d => d.at <= Time.realtimeSinceStartup).ToList())

@@ -137,10 +137,9 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new Sprite { texture = texture, rect = rect };
+            => new Sprite { texture = texture };
     }
 
     public sealed class AudioClip : Object
@@ -167,7 +166,6 @@ namespace UnityEngine
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
@@ -273,7 +271,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
         public void SetBool(string name, bool value) => _bools[name] = value;
-        public bool GetBool(string name) => _bools.TryGetValue(name, out bool v) && v;
     }
 
     public sealed class ParticleSystem : Component
