@@ -44,6 +44,8 @@ namespace Tests
                 EngineLoop.UnloadScene();
                 s.Run(0.1f);
             }
+            // Seeded, so each test rolls the same spots and values every run.
+            UnityEngine.Random.InitState(7);
             s.BuildRound();
             s.Run(0.1f);
             for (int i = 0; i < PizzaConfig.Weights.Length; i++) PizzaConfig.Weights[i].Value = i == (int)only ? 1 : 0;
