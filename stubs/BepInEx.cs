@@ -144,7 +144,7 @@ namespace BepInEx.Configuration
             get => _value;
             set
             {
-                _value = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
+                Load(value);
                 _file.Save();
             }
         }
