@@ -457,8 +457,15 @@ namespace GameNetcodeStuff
                 Vector3 to = walkTarget.Value - pos;
                 to.y = 0f;
                 float step = movementSpeed * (isSprinting ? 2.25f : 1f) * dt;
-                pos += to.magnitude <= step ? to : to.normalized * step;
-                if (to.magnitude <= step) walkTarget = null;
+                if (to.magnitude <= step)
+                {
+                    pos += to;
+                    walkTarget = null;
+                }
+                else
+                {
+                    pos += to.normalized * step;
+                }
             }
 
             if (isSprinting)
