@@ -21,10 +21,10 @@ namespace PoisonMysteryPizza
         public static GameObject Prefab;
 
         // Sound effects. Null if the file could not be found or decoded; the game runs without them.
-        public static AudioClip Chimp;      // teleport
-        public static AudioClip TinyScream; // shrink
+        public static AudioClip Chimp;      // shrink
+        public static AudioClip TinyScream; // dying while shrunk
         public static AudioClip Regrow;     // grow back
-        public static AudioClip YeahBaby;   // speed
+        public static AudioClip YeahBaby;   // heal
         public static AudioClip Barf;       // poison
 
         private static Mesh _mesh;

@@ -86,7 +86,7 @@ namespace PoisonMysteryPizza
         /// </summary>
         private readonly List<int> _stateKeys = new List<int>();
 
-        // Pizzas eaten this round, so an effect is answered at most once per pizza.
+        // Pizzas spawned this session, so the host knows an eaten id was a pizza.
         private readonly HashSet<ulong> _knownPizzas = new HashSet<ulong>();
         /// <summary>
         /// Host only: pizza ids that already rolled an effect.
