@@ -1,6 +1,5 @@
 using GameNetcodeStuff;
 using HarmonyLib;
-using UnityEngine;
 
 namespace PoisonMysteryPizza
 {

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using BepInEx.Logging;
 using LethalLib.Modules;
 using UnityEngine;
 using UnityEngine.Audio;
-using Unity.Netcode;
 
 namespace PoisonMysteryPizza
 {

@@ -112,7 +112,7 @@ namespace PoisonMysteryPizza
                 float y = profile[i][1];
                 for (int j = 0; j <= Segments; j++)
                 {
-                    double rad = 2 * Math.PI * j / (double)Segments;
+                    double rad = 2 * Math.PI * j / Segments;
                     float cos = (float)Math.Cos(rad);
                     float sin = (float)Math.Sin(rad);
 

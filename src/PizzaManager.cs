@@ -1,4 +1,3 @@
-using BepInEx.Logging;
 using GameNetcodeStuff;
 using System;
 using System.Collections;
@@ -1225,18 +1224,16 @@ namespace PoisonMysteryPizza
             }
 
             KeyValuePair<Vector3, bool> spot = spots[Random.Range(0, spots.Count)];
-            Vector3 pos = spot.Key;
             try
             {
                 // Snaps to the nav mesh within 8 units. Any exception falls back to the raw node
                 // position.
-                pos = rm.GetRandomNavMeshPositionInRadius(spot.Key, 8f, default(NavMeshHit));
+                position = rm.GetRandomNavMeshPositionInRadius(spot.Key, 8f, default(NavMeshHit));
             }
             catch
             {
-                pos = spot.Key;
+                position = spot.Key;
             }
-            position = pos;
             // Inside follows the node list the spot came from, not the player's current side.
             inside = spot.Value;
             return true;
