@@ -147,7 +147,7 @@ namespace PoisonMysteryPizza
         public static void Register()
         {
             // Scrap on every moon at the configured weight.
-            Items.RegisterScrap(ItemDef, Mathf.Max(0, PizzaConfig.ScrapRarity.Value), LethalLib.Modules.Levels.LevelTypes.All);
+            Items.RegisterScrap(ItemDef, Mathf.Max(0, PizzaConfig.ScrapRarity.Value), Levels.LevelTypes.All);
 
             // Shop listing with its own info page.
             TerminalNode info = ScriptableObject.CreateInstance<TerminalNode>();

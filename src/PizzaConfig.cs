@@ -47,7 +47,7 @@ namespace PoisonMysteryPizza
         /// Must run before PizzaAssets.Build, which reads Price, WeightLb and the held offsets;
         /// until then these fields are null.
         /// </summary>
-        public static void Bind(BepInEx.Configuration.ConfigFile cfg)
+        public static void Bind(ConfigFile cfg)
         {
             Price = cfg.Bind("Item", "Price", 300, new ConfigDescription("Store price in credits.", new AcceptableValueRange<int>(0, 10000)));
             MinValue = cfg.Bind("Item", "MinValue", 100, new ConfigDescription("Lowest scrap value.", new AcceptableValueRange<int>(0, 10000)));
@@ -64,9 +64,7 @@ namespace PoisonMysteryPizza
             // plus "Weight", for example "SpeedWeight", so renaming an effect loses its saved
             // value.
             string[] effectNames = { "Speed", "Teleport", "Shrink", "DoubleJump", "Heal", "Poison", "Stamina", "Mimic" };
-            // The size must stay equal to effectNames.Length, or the loop throws
-            // IndexOutOfRangeException.
-            Weights = new ConfigEntry<int>[8];
+            Weights = new ConfigEntry<int>[effectNames.Length];
             for (int effect = 0; effect < effectNames.Length; effect++)
             {
                 Weights[effect] = cfg.Bind("Effect chances", effectNames[effect] + "Weight", 1, new ConfigDescription("Relative chance of the " + effectNames[effect] + " effect. All equal = equal chances. 0 = never. Host only.", new AcceptableValueRange<int>(0, 100)));

@@ -385,10 +385,10 @@ namespace PoisonMysteryPizza
             StartOfRound round = StartOfRound.Instance;
             int index = (int)player.playerClientId;
 
-            // One slot per PizzaEffect value. PizzaConfig.Weights must hold at least eight
+            // One slot per PizzaEffect value. PizzaConfig.Weights must hold at least EffectCount
             // entries, in enum order.
-            bool[] enabled = new bool[8];
-            int[] weight = new int[8];
+            bool[] enabled = new bool[PizzaLogic.EffectCount];
+            int[] weight = new int[PizzaLogic.EffectCount];
             for (int i = 0; i < enabled.Length; i++)
             {
                 enabled[i] = true;
@@ -405,7 +405,7 @@ namespace PoisonMysteryPizza
                                                  && PickTeleport(player, out teleportPos, out teleportInside);
             enabled[(int)PizzaEffect.Mimic] = !inOrbit && GetMaskedType() != null;
 
-            // A negative result means no effect could be picked. Heal is then used even if its own
+            // A negative result means no effect could be irandom. Heal is then used even if its own
             // weight is zero.
             int irandom = PizzaLogic.PickWeighted(weight, enabled, Random.value);
             if (irandom < 0)
