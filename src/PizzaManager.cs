@@ -405,14 +405,14 @@ namespace PoisonMysteryPizza
                                                  && PickTeleport(player, out teleportPos, out teleportInside);
             enabled[(int)PizzaEffect.Mimic] = !inOrbit && GetMaskedType() != null;
 
-            // A negative result means no effect could be irandom. Heal is then used even if its own
+            // A negative result means no effect could be picked. Heal is then used even if its own
             // weight is zero.
-            int irandom = PizzaLogic.PickWeighted(weight, enabled, Random.value);
-            if (irandom < 0)
+            int picked = PizzaLogic.PickWeighted(weight, enabled, Random.value);
+            if (picked < 0)
             {
-                irandom = (int)PizzaEffect.Heal; // every effect disabled: fall back to healing
+                picked = (int)PizzaEffect.Heal; // every effect disabled: fall back to healing
             }
-            PizzaEffect effect = (PizzaEffect)irandom;
+            PizzaEffect effect = (PizzaEffect)picked;
 
             EffectMessage m = new EffectMessage { Player = index, Effect = effect };
             switch (effect)
