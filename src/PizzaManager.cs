@@ -1446,7 +1446,6 @@ namespace PoisonMysteryPizza
                 yield break;
             }
 
-            // Scrap spawned with the level waits longer before its zero value changes.
             RoundManager rm = RoundManager.Instance;
             // Scrap spawned with the level waits 14 more seconds, 15.5 in all, before its zero
             // value is replaced.
@@ -1467,7 +1466,7 @@ namespace PoisonMysteryPizza
             int min = PizzaConfig.MinValue.Value;
             // Max is raised to at least min. The integer Random.Range excludes its upper bound,
             // hence the +1: min 30 and max 60 give 30 to 60 inclusive.
-            int max = Mathf.Max(PizzaConfig.MinValue.Value, PizzaConfig.MaxValue.Value);
+            int max = Mathf.Max(min, PizzaConfig.MaxValue.Value);
             int value = Random.Range(min, max + 1);
             // A non-positive roll leaves the value at zero and sends nothing.
             if (value <= 0)
